@@ -27,12 +27,12 @@ namespace CustomAction {
                     Console.WriteLine(args[0]);
 
                     if (args[0] == "Add") {
-                        NetFwTypeLib.INetFwPolicy2 firewallPolicy = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+                        NetFwTypeLib.INetFwPolicy2 firewallPolicy = new NetFwTypeLib.NetFwPolicy2();
 
                         var firewallRule = firewallPolicy.Rules.Cast<NetFwTypeLib.INetFwRule>().FirstOrDefault(d => d.Name == "SilentPrintTCPPort" && d.Protocol == 6);
 
                         if (firewallRule == null) {
-                            NetFwTypeLib.INetFwRule inboundRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+                            NetFwTypeLib.INetFwRule inboundRule = new NetFwTypeLib.NetFwRule();
                             inboundRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
                             inboundRule.Description = $"Silent Print TCP Port for normal connection";
                             inboundRule.Enabled = true;
@@ -47,7 +47,7 @@ namespace CustomAction {
 
                         firewallRule = firewallPolicy.Rules.Cast<NetFwTypeLib.INetFwRule>().FirstOrDefault(d => d.Name == "SilentPrintTCPPortSecure" && d.Protocol == 6);
                         if (firewallRule == null) {
-                            NetFwTypeLib.INetFwRule inboundRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+                            NetFwTypeLib.INetFwRule inboundRule = new NetFwTypeLib.NetFwRule();
                             inboundRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
                             inboundRule.Description = $"Silent Print TCP Port for Secure connection";
                             inboundRule.Enabled = true;
@@ -66,7 +66,7 @@ namespace CustomAction {
 
                     } else if (args[0] == "Remove") {
                         // Start - Remove firewall entry
-                        NetFwTypeLib.INetFwPolicy2 firewallPolicy = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+                        NetFwTypeLib.INetFwPolicy2 firewallPolicy = new NetFwTypeLib.NetFwPolicy2();
 
                         var firewallRules = firewallPolicy.Rules.Cast<NetFwTypeLib.INetFwRule>().Where(d => d.Name.Contains("SilentPrint") && d.Protocol == 6);
 
