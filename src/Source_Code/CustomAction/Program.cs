@@ -495,12 +495,10 @@ namespace CustomAction {
         }
 
         internal static string GetOSName() {
-            string result = "Unknown";
             ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
             object obj = (from x in managementObjectSearcher.Get().Cast<ManagementObject>()
-                          select x.GetPropertyValue("Caption")).FirstOrDefault<object>();
-            result = ((obj != null) ? obj.ToString() : "Unknown");
-            return result;
+                          select x.GetPropertyValue("Caption")).FirstOrDefault();
+            return obj != null ? obj.ToString() : "Unknown";
         }
 
     }
