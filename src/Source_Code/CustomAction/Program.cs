@@ -459,9 +459,7 @@ namespace CustomAction {
             dn.Encode("CN=" + subjectName, X500NameFlags.XCN_CERT_NAME_STR_NONE);
 
 
-            string key1 = "X509Enrollment.CX509PrivateKey";
-            Type t1 = Type.GetTypeFromProgID(key1);
-            var key = Activator.CreateInstance(t1) as IX509PrivateKey;
+            var key = Activator.CreateInstance(Type.GetTypeFromProgID("X509Enrollment.CX509PrivateKey")) as IX509PrivateKey;
             key.ProviderName = "Microsoft Strong Cryptographic Provider";
             key.Length = 2048;
             key.KeySpec = X509KeySpec.XCN_AT_KEYEXCHANGE;
@@ -474,9 +472,7 @@ namespace CustomAction {
             hashobj.InitializeFromAlgorithmName(ObjectIdGroupId.XCN_CRYPT_HASH_ALG_OID_GROUP_ID,
             ObjectIdPublicKeyFlags.XCN_CRYPT_OID_INFO_PUBKEY_ANY, AlgorithmFlags.AlgorithmFlagsNone, "SHA512");
 
-            string key2 = "X509Enrollment.CX509CertificateRequestCertificate";
-            Type t2 = Type.GetTypeFromProgID(key2);
-            var cert = Activator.CreateInstance(t2) as IX509CertificateRequestCertificate;
+            var cert = Activator.CreateInstance(Type.GetTypeFromProgID("X509Enrollment.CX509CertificateRequestCertificate")) as IX509CertificateRequestCertificate;
             cert.InitializeFromPrivateKey(X509CertificateEnrollmentContext.ContextMachine, key, "");
             cert.Subject = dn;
             cert.Issuer = dn;
