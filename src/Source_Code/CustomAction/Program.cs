@@ -227,19 +227,18 @@ namespace CustomAction {
         private static void RemoveOldCert() {
             try {
 
-                Action<X509Store> RemoveCertAction = (str) => {
-                    str.Open(OpenFlags.ReadWrite);
+                Action<X509Store> RemoveCertAction = (x509Store) => {
+                    x509Store.Open(OpenFlags.ReadWrite);
 
-                    X509Certificate2Collection certCollection = str.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, "CN=Alex-TelvaliaSoftware Root CA", false);
-                    X509Certificate2Collection certCollection1 = str.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, "CN=" + "127.0.0.1", false);
+                    X509Certificate2Collection certCollection = x509Store.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, "CN=Alex-TelvaliaSoftware Root CA", false);
+                    X509Certificate2Collection certCollection1 = x509Store.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, "CN=" + "127.0.0.1", false);
                     certCollection.AddRange(certCollection1);
-                    var enumerator1 = certCollection.GetEnumerator();
-                    while (enumerator1.MoveNext()) {
-                        var cert1 = enumerator1.Current;
-                        str.Remove(cert1);
+                    var enumerator = certCollection.GetEnumerator();
+                    while (enumerator.MoveNext()) {
+                        x509Store.Remove(enumerator.Current);
                     }
 
-                    str.Close();
+                    x509Store.Close();
 
                 };
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
